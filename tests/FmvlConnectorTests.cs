@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Ixvera.Proglibs.Ipc2;
+using Xunit;
+
+namespace Ixvera.IFace.Fmvli.Tests
+{
+    /// <summary>
+    /// Server and client in this process, over loopback on a free port, through FmvlConnector.
+    /// </summary>
+    [Collection("Loopback TCP")]
+    public class FmvlConnectorTests : IDisposable
+    {
+        internal static readonly TimeSpan WAIT = TimeSpan.FromSeconds(10);
+
+        public FmvlConnectorTests()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Environment.SetEnvironmentVariable("FMVLI_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
+            probe.Stop();
+        }
+
+        public void Dispose()
+        {
+            if (mFmvl != null)
+            {
+                FmvlConnector.Disconnect(mFmvl);
+            }
+            if (mServing)
+            {
+                FmvlConnector.UnregisterServer();
+            }
+        }
+
+        [Fact]
+        public void RegisterClientGivesTheServerTheNameAndTheClientASession()
+        {
+            IServerSession session = Open("alice");
+
+            Assert.Equal(new[] { "RegisterClient alice" }, mServer.Calls.ToArray());
+            Assert.NotNull(session);
+        }
+
+        [Fact]
+        public void StatusCallsCarryTheirArgumentsAndTheStatusReportedInsideTheCall()
+        {
+            IServerSession session = Open("alice");
+
+            session.BackupData("settings", "backup.bin", mReplies);
+            Assert.Equal(new[] { Status.NokNoSuchFile }, mReplies.Statuses.ToArray());
+            session.FormatAll(MfpType.Iprc850, mReplies);
+
+            Assert.Equal(new[] { "RegisterClient alice", "BackupData settings backup.bin", "FormatAll Iprc850" }, mServer.Calls.ToArray());
+            Assert.Equal(new[] { Status.NokNoSuchFile, Status.Ok }, mReplies.Statuses.ToArray());
+        }
+
+        [Fact]
+        public void GetVersionSendsItsParamAndBringsBackTheServersText()
+        {
+            IServerSession session = Open("alice");
+
+            // The same object is a status reply first, so its stubs must be told apart by type.
+            session.ReaderOn(mReplies);
+            session.GetVersion("firmware", mReplies);
+
+            Assert.Equal("1.1.0 for firmware", Next(mReplies.Infos));
+        }
+
+        [Fact]
+        public void SetIpAddressArrivesWithoutAReply()
+        {
+            IServerSession session = Open("alice");
+
+            session.SetIpAddress("127.0.0.9");
+
+            Assert.Equal("SetIpAddress 127.0.0.9", mServer.Calls.ToArray()[1]);
+            Assert.Empty(mReplies.Statuses);
+        }
+
+        [Fact]
+        public void StatusReportedFromAnotherThreadAfterTheCallReturnedArrives()
+        {
+            IServerSession session = Open("alice");
+
+            session.Reboot(mReplies);
+            Assert.Empty(mReplies.Statuses);
+            mServer.Later.Set();
+
+            Assert.Equal(Status.Ok, Next(mReplies.Statuses));
+        }
+
+        [Fact]
+        public void ReleaseReferencesGivesBackEveryReferenceAndRemovesTheServersStub()
+        {
+            TestBroker broker = new TestBroker();
+            Serve(false, new TestBrokers(broker));
+            mFmvl = FmvlConnector.Connect();
+            IServerSession session = mFmvl.RegisterClient("alice");
+            Assert.Same(session, mFmvl.RegisterClient("alice"));
+            Assert.NotNull(broker.SessionConnection.GetStub(broker.SessionStubId));
+
+            ((IProxy)session).ReleaseReferences();
+
+            Assert.Null(broker.SessionConnection.GetStub(broker.SessionStubId));
+        }
+
+        [Fact]
+        public void ASubstituteBrokerIsTheOneUsed()
+        {
+            TestBroker broker = new TestBroker();
+            Serve(false, null);
+            mFmvl = FmvlConnector.ConnectUsingBrokers(new TestBrokers(broker));
+
+            mFmvl.RegisterClient("alice");
+
+            Assert.Equal(1, broker.SessionProxies);
+        }
+
+        [Fact]
+        public void ACallAfterDisconnectFails()
+        {
+            Open("alice");
+
+            FmvlConnector.Disconnect(mFmvl);
+
+            Assert.Throws<InvalidOperationException>(() => mFmvl.RegisterClient("bob"));
+        }
+
+        [Fact]
+        public void AServerCallThatThrowsEndsOnlyItsOwnConnection()
+        {
+            Serve(false, null);
+            IFmvl failing = FmvlConnector.Connect();
+
+            Assert.Throws<InvalidOperationException>(() => failing.RegisterClient(TestServer.FAILING_CLIENT));
+
+            mFmvl = FmvlConnector.Connect();
+            Assert.NotNull(mFmvl.RegisterClient("alice"));
+        }
+
+        [Fact]
+        public void ConnectWithNothingListeningThrows()
+        {
+            Assert.ThrowsAny<SocketException>(() => FmvlConnector.Connect());
+        }
+
+        [Fact]
+        public void ConnectFailsWhenTheServerAnswersAnotherVersion()
+        {
+            TestBroker broker = new TestBroker();
+            broker.RootVersion = "2.0.0";
+            Serve(false, new TestBrokers(broker));
+
+            InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => FmvlConnector.Connect());
+
+            Assert.Contains("2.0.0", error.Message);
+        }
+
+        [Fact]
+        public void OnlyAServerThatAllowsRemoteClientsServesOtherAddresses()
+        {
+            Serve(false, null);
+            Assert.ThrowsAny<SocketException>(() => FmvlConnector.Connect("127.0.0.2"));
+            FmvlConnector.UnregisterServer();
+
+            Serve(true, null);
+            mFmvl = FmvlConnector.Connect("127.0.0.2");
+
+            Assert.NotNull(mFmvl.RegisterClient("alice"));
+        }
+
+        private void Serve(bool allowRemote, IInterfaceBrokers brokers)
+        {
+            if (brokers == null)
+            {
+                FmvlConnector.RegisterServer(mServer, allowRemote);
+            }
+            else
+            {
+                FmvlConnector.RegisterServerUsingBrokers(mServer, allowRemote, brokers);
+            }
+            mServing = true;
+        }
+
+        private IServerSession Open(String clientName)
+        {
+            Serve(false, null);
+            mFmvl = FmvlConnector.Connect();
+            return mFmvl.RegisterClient(clientName);
+        }
+
+        private static T Next<T>(BlockingCollection<T> arrived)
+        {
+            Assert.True(arrived.TryTake(out T value, WAIT), "Nothing arrived in time");
+            return value;
+        }
+
+        private readonly TestServer mServer = new TestServer();
+        private readonly TestReplies mReplies = new TestReplies();
+        private bool mServing;
+        private IFmvl mFmvl;
+    }
+
+    [CollectionDefinition("Loopback TCP", DisableParallelization = true)]
+    public class LoopbackTcpCollection
+    {
+    }
+}
