@@ -70,7 +70,7 @@ namespace Ixvera.Proglibs.Ipc2
         {
             Byte[] payload = stream.ToArray();
             Free(stream);
-            TaskCompletionSource<Byte[]> reply = new TaskCompletionSource<Byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+            TaskCompletionSource<Byte[]> reply = new TaskCompletionSource<Byte[]>();
             Int32 callId;
             lock (mPending)
             {

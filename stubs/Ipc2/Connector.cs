@@ -137,6 +137,7 @@ namespace Ixvera.Proglibs.Ipc2
                 return;
             }
             ConnectionHandler ch = new ConnectionHandler(client, true, modules);
+            // The first stub of a connection gets id 0: the root stub that Connect calls.
             ch.GetOrCreateStub(instance, type, factory);
             lock (mConnections)
             {
