@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Ixvera.Proglibs.Ipc2;
 using Xunit;
 
@@ -19,7 +22,8 @@ namespace Ixvera.IFace.Fmvli.Tests
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Environment.SetEnvironmentVariable("FMVLI_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
+            mPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            Environment.SetEnvironmentVariable("FMVLI_PORT", mPort.ToString());
             probe.Stop();
         }
 
@@ -142,6 +146,48 @@ namespace Ixvera.IFace.Fmvli.Tests
         }
 
         [Fact]
+        public void ARequestCutShortByALostConnectionIsNotCarriedOut()
+        {
+            Serve(false, null);
+            using (TcpClient lost = new TcpClient(IPAddress.Loopback.ToString(), mPort))
+            {
+                BinaryWriter writer = new BinaryWriter(lost.GetStream());
+                writer.Write("FMVLI");
+                writer.Write(1);
+                writer.Write("fmvli");
+                writer.Write("");
+                Assert.Equal("", new BinaryReader(lost.GetStream()).ReadString());
+                // A frame for RegisterClient("alice") on the root stub, of which only "ali" is sent.
+                writer.Write(1);
+                writer.Write(false);
+                writer.Write(18);
+                writer.Write(0);
+                writer.Write((Byte)0);
+                writer.Write((Int32)FunctionID.FMVL_REGISTER_CLIENT);
+                writer.Write(5);
+                writer.Write(Encoding.UTF8.GetBytes("ali"));
+            }
+
+            mFmvl = FmvlConnector.Connect();
+            mFmvl.RegisterClient("bob");
+
+            Assert.Equal(new[] { "RegisterClient bob" }, mServer.Calls.ToArray());
+        }
+
+        [Fact]
+        public void AClientThatHasNotOpenedYetDoesNotHoldUpTheNext()
+        {
+            Serve(false, null);
+            using (TcpClient silent = new TcpClient(IPAddress.Loopback.ToString(), mPort))
+            {
+                Task<IFmvl> connect = Task.Run(() => FmvlConnector.Connect());
+
+                Assert.True(connect.Wait(WAIT), "Connect waited for the silent client");
+                mFmvl = connect.Result;
+            }
+        }
+
+        [Fact]
         public void ConnectWithNothingListeningThrows()
         {
             Assert.ThrowsAny<SocketException>(() => FmvlConnector.Connect());
@@ -200,6 +246,7 @@ namespace Ixvera.IFace.Fmvli.Tests
 
         private readonly TestServer mServer = new TestServer();
         private readonly TestReplies mReplies = new TestReplies();
+        private readonly Int32 mPort;
         private bool mServing;
         private IFmvl mFmvl;
     }

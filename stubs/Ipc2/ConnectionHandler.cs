@@ -188,7 +188,8 @@ namespace Ixvera.Proglibs.Ipc2
                 {
                     Int32 callId = mReader.ReadInt32();
                     bool isReply = mReader.ReadBoolean();
-                    Byte[] payload = mReader.ReadBytes(mReader.ReadInt32());
+                    Byte[] payload = new Byte[mReader.ReadInt32()];
+                    mReader.BaseStream.ReadExactly(payload);
                     if (isReply)
                     {
                         TaskCompletionSource<Byte[]> reply;

@@ -90,15 +90,22 @@ namespace Ixvera.Proglibs.Ipc2
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    try
+                    // Each handshake runs on a thread of its own, so a client that is slow to
+                    // open does not hold up the next.
+                    Thread answer = new Thread(() =>
                     {
-                        Answer(client, serviceName, type, instance, factory);
-                    }
-                    catch (Exception)
-                    {
-                        // A client that fails its handshake loses only its own connection.
-                        client.Close();
-                    }
+                        try
+                        {
+                            Answer(client, serviceName, type, instance, factory);
+                        }
+                        catch (Exception)
+                        {
+                            // A client that fails its handshake loses only its own connection.
+                            client.Close();
+                        }
+                    });
+                    answer.IsBackground = true;
+                    answer.Start();
                 }
             }
             catch (SocketException)
@@ -107,6 +114,10 @@ namespace Ixvera.Proglibs.Ipc2
             }
             catch (ObjectDisposedException)
             {
+            }
+            catch (InvalidOperationException)
+            {
+                // The listener was stopped before the next accept began.
             }
         }
 
