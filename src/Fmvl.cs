@@ -80,7 +80,7 @@ namespace Ixvera.IFace.Fmvli
             // Stub id 0 together with method id 0 selects FMVL__CONNECT on the server's root stub.
             IntMarshaller.Encode(toSend.Writer, 0, ch);
             ByteMarshaller.Encode(toSend.Writer, 0, ch);
-            IntMarshaller.Encode(toSend.Writer, 0, ch);
+            IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.FMVL__CONNECT, ch);
             ByteStream received = ch.Send(toSend, true);
             IFmvl ret = FmvlMarshaller.Decode(received.Reader, ch, brokers);
             String serverVer = StringMarshaller.Decode(received.Reader, ch);
@@ -198,7 +198,7 @@ namespace Ixvera.IFace.Fmvli
                 ByteStream toSend = mConnectionHandler.Allocate(13);
                 IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
                 ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-                IntMarshaller.Encode(toSend.Writer, 1, mConnectionHandler);
+                IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.FMVL__REMOVE_REF, mConnectionHandler);
                 IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
                 ByteStream received = mConnectionHandler.Send(toSend, true);
                 mConnectionHandler.Free(received);
@@ -232,7 +232,7 @@ namespace Ixvera.IFace.Fmvli
             ByteStream toSend = mConnectionHandler.Allocate(totalSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 2, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.FMVL_REGISTER_CLIENT, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, clientName, mConnectionHandler);
 
             ByteStream received = mConnectionHandler.Send(toSend, true);

@@ -97,7 +97,7 @@ namespace Ixvera.IFace.Fmvli
                 ByteStream toSend = mConnectionHandler.Allocate(13);
                 IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
                 ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-                IntMarshaller.Encode(toSend.Writer, 5, mConnectionHandler);
+                IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.INFOREPLY__REMOVE_REF, mConnectionHandler);
                 IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
                 ByteStream received = mConnectionHandler.Send(toSend, true);
                 mConnectionHandler.Free(received);
@@ -127,7 +127,7 @@ namespace Ixvera.IFace.Fmvli
             ByteStream toSend = mConnectionHandler.Allocate(totalSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 6, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.INFOREPLY_REPORT_INFO, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, info, mConnectionHandler);
 
             ByteStream received = mConnectionHandler.Send(toSend, true);

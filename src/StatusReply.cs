@@ -97,7 +97,7 @@ namespace Ixvera.IFace.Fmvli
                 ByteStream toSend = mConnectionHandler.Allocate(13);
                 IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
                 ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-                IntMarshaller.Encode(toSend.Writer, 3, mConnectionHandler);
+                IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.STATUSREPLY__REMOVE_REF, mConnectionHandler);
                 IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
                 ByteStream received = mConnectionHandler.Send(toSend, true);
                 mConnectionHandler.Free(received);
@@ -128,7 +128,7 @@ namespace Ixvera.IFace.Fmvli
             ByteStream toSend = mConnectionHandler.Allocate(totalSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 4, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.STATUSREPLY_REPORT_STATUS, mConnectionHandler);
             StatusMarshaller.Encode(toSend.Writer, status, mConnectionHandler);
 
             ByteStream received = mConnectionHandler.Send(toSend, true);
