@@ -40,7 +40,7 @@ namespace Ixvera.IFace.Fmvli
             sInstance.SetProtocolChksum("C5E82D1C1678E8C37B7F83B84DC48E7F");
             List<String> reqModules = new List<String>();
             reqModules.Add("fmvli");
-            sInstance.RegisterServerImpl("FMVLI", allowRemote, typeof(IFmvl), instance, (key, id, ch) => brokers.Fmvli.MakeFmvlStub(key, id, ch, brokers, instance), reqModules);
+            sInstance.RegisterServerImpl(Defines.ModuleName, allowRemote, typeof(IFmvl), instance, (key, id, ch) => brokers.Fmvli.MakeFmvlStub(key, id, ch, brokers, instance), reqModules);
         }
 
         public static void UnregisterServer()
@@ -73,7 +73,7 @@ namespace Ixvera.IFace.Fmvli
         {
             List<String> requiredModules = new List<String>();
             requiredModules.Add("fmvli");
-            ConnectionHandler ch = sInstance.ConnectImpl("FMVLI", host, requiredModules);
+            ConnectionHandler ch = sInstance.ConnectImpl(Defines.ModuleName, host, requiredModules);
             // 9 bytes = 4 for the stub id, 1 for the module byte and 4 for the method id. This
             // header starts every call.
             ByteStream toSend = ch.Allocate(9);
@@ -89,7 +89,7 @@ namespace Ixvera.IFace.Fmvli
             ch.Free(received);
             // The proxy has already been created, so a version mismatch is reported only through
             // this assert.
-            Dus.Assert(serverVer == CLIENT_VERSION,"Server version differs from client version (" + serverVer + " != 1.1.0)");
+            Dus.Assert(serverVer == CLIENT_VERSION,"Server version differs from client version (" + serverVer + " != " + CLIENT_VERSION + ")");
             return ret;
         }
 
