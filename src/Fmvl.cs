@@ -146,12 +146,12 @@ namespace Ixvera.IFace.Fmvli
             Int32 stubId = data.ReadInt32();
             if (!ch.IsServer)
             {
-                ret = ch.GetOrCreateProxy(stubId, (Id, handler) => brokers.Fmvli.MakeFmvlProxy(Id, handler, brokers)) as IFmvl;
+                ret = ch.GetOrCreateProxy(stubId, (id, handler) => brokers.Fmvli.MakeFmvlProxy(id, handler, brokers)) as IFmvl;
             }
             else
             {
-                IStub handler = ch.GetStub(stubId);
-                ret = brokers.Fmvli.GetFmvlInstance(handler);
+                IStub stub = ch.GetStub(stubId);
+                ret = brokers.Fmvli.GetFmvlInstance(stub);
             }
             return ret;
         }

@@ -46,12 +46,12 @@ namespace Ixvera.IFace.Fmvli
             Int32 stubId = data.ReadInt32();
             if (ch.IsServer)
             {
-                ret = ch.GetOrCreateProxy(stubId, (Id, handler) => brokers.Fmvli.MakeInfoReplyProxy(Id, handler, brokers)) as IInfoReply;
+                ret = ch.GetOrCreateProxy(stubId, (id, handler) => brokers.Fmvli.MakeInfoReplyProxy(id, handler, brokers)) as IInfoReply;
             }
             else
             {
-                IStub handler = ch.GetStub(stubId);
-                ret = brokers.Fmvli.GetInfoReplyInstance(handler);
+                IStub stub = ch.GetStub(stubId);
+                ret = brokers.Fmvli.GetInfoReplyInstance(stub);
             }
             return ret;
         }

@@ -63,8 +63,8 @@ namespace Ixvera.IFace.Fmvli
                 // amount.
                 global::Ixvera.Proglibs.Ipc2.IntMarshaller.Encode(disconnectData.Writer, mReferenceCount, mConnectionHandler);
 
-                global::Ixvera.Proglibs.Ipc2.ByteStream temp = mConnectionHandler.Send(disconnectData, doFlush: true);
-                mConnectionHandler.Free(temp);
+                global::Ixvera.Proglibs.Ipc2.ByteStream reply = mConnectionHandler.Send(disconnectData, doFlush: true);
+                mConnectionHandler.Free(reply);
             }
 
             // Runs even when disconnected, so a later decode of this id builds a new proxy.

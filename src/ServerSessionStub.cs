@@ -52,10 +52,10 @@ namespace Ixvera.IFace.Fmvli
                 case FunctionID.SERVERSESSION__REMOVE_REF:
                 {
                     // The amount is the count a client proxy held when it was released.
-                    System.Int32 chamount = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
+                    System.Int32 amount = Ixvera.Proglibs.Ipc2.IntMarshaller.Decode(data.Reader, ch);
                     
                     
-                    DecreaseReferenceCountLocked(chamount);
+                    DecreaseReferenceCountLocked(amount);
 
                     result = ch.Allocate(0);
 

@@ -46,12 +46,12 @@ namespace Ixvera.IFace.Fmvli
             Int32 stubId = data.ReadInt32();
             if (ch.IsServer)
             {
-                ret = ch.GetOrCreateProxy(stubId, (Id, handler) => brokers.Fmvli.MakeStatusReplyProxy(Id, handler, brokers)) as IStatusReply;
+                ret = ch.GetOrCreateProxy(stubId, (id, handler) => brokers.Fmvli.MakeStatusReplyProxy(id, handler, brokers)) as IStatusReply;
             }
             else
             {
-                IStub handler = ch.GetStub(stubId);
-                ret = brokers.Fmvli.GetStatusReplyInstance(handler);
+                IStub stub = ch.GetStub(stubId);
+                ret = brokers.Fmvli.GetStatusReplyInstance(stub);
             }
             return ret;
         }
