@@ -196,9 +196,8 @@ namespace Ixvera.IFace.Fmvli
 
                     Instance.ReportInfo(info);
 
-                    Int32 totalSize = 0;
                     // The empty reply still completes the synchronous call on the server.
-                    ret = ch.Allocate(totalSize);
+                    ret = ch.Allocate(0);
 
                     break;
                 }

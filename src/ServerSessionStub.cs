@@ -286,7 +286,7 @@ namespace Ixvera.IFace.Fmvli
         public int DecreaseReferenceCount(int amount)
         {
             mReferenceCount -= amount;
-            Ixvera.Proglibs.Dus.Dus.Assert(mReferenceCount >= 0, $"Negative reference count");
+            Ixvera.Proglibs.Dus.Dus.Assert(mReferenceCount >= 0, "Negative reference count");
 
             return mReferenceCount;
         }

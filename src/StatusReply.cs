@@ -197,9 +197,8 @@ namespace Ixvera.IFace.Fmvli
 
                     Instance.ReportStatus(status);
 
-                    Int32 totalSize = 0;
                     // The empty reply still completes the synchronous call on the server.
-                    ret = ch.Allocate(totalSize);
+                    ret = ch.Allocate(0);
 
                     break;
                 }
